@@ -13,8 +13,9 @@ static class Program
     static void Main(string[] args)
     {
         // When running as a Windows Service, ContentRoot defaults to System32, which blocks config discovery.
-        bool lRunningAsWindowsService = System.Diagnostics.Process.GetCurrentProcess().SessionId == 0 ||
-            Microsoft.Extensions.Hosting.WindowsServices.WindowsServiceHelpers.IsWindowsService();
+        // Session 0 means a service only on Windows; elsewhere it is a plain session, such as a container's.
+        bool lRunningAsWindowsService = OperatingSystem.IsWindows() && (System.Diagnostics.Process.GetCurrentProcess().SessionId == 0 ||
+            Microsoft.Extensions.Hosting.WindowsServices.WindowsServiceHelpers.IsWindowsService());
 
         WebApplicationBuilder lBuilder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
