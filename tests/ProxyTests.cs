@@ -56,7 +56,8 @@ public sealed class ProxyTests
             "--ReverseProxy:Clusters:venue:Destinations:backend:Address=http://127.0.0.1:" + lBackendPort + "/");
         try
         {
-            while (true)
+            // At most 30 s, so a proxy that never listens fails the test instead of hanging it.
+            for (int lTry = 0; ; lTry++)
             {
                 try
                 {
@@ -64,7 +65,7 @@ public sealed class ProxyTests
                     await lProbe.ConnectAsync(IPAddress.Loopback, lProxyPort);
                     break;
                 }
-                catch (SocketException) when (!lProxy.HasExited)
+                catch (SocketException) when (!lProxy.HasExited && lTry < 150)
                 {
                     await Task.Delay(200);
                 }
