@@ -17,7 +17,7 @@ public static class VenueSignature
         // The newline separator keeps venue "ab" with timestamp "1" distinct from venue "a" with
         // timestamp "b1".
         byte[] lMessage = Encoding.UTF8.GetBytes(pVenueId + "\n" + pTimestamp);
-        byte[] lHash = System.Security.Cryptography.HMACSHA256.HashData(pVenueKey, lMessage);
+        byte[] lHash = HMACSHA256.HashData(pVenueKey, lMessage);
         // A SHA-256 HMAC is 32 bytes, so the result is always 44 base64 characters.
         return Convert.ToBase64String(lHash);
     }
